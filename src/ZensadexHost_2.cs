@@ -130,7 +130,10 @@ public static class ZensadexHost
             // Backslashes are doubled so the path stays a valid JSON string; Campo reads it back
             // with the doubling still in place.
             string carpetaEsc = DirExtension().Replace("\\", "\\\\");
-            string cfg = "{\"urlBase\":\"" + URL_BASE_DEFAULT + "\",\"carpetaExtension\":\"" + carpetaEsc + "\"}";
+            // la direccion del servicio sale de ZENSADEX_URL_BASE si esta definida
+            string urlBase = Environment.GetEnvironmentVariable("ZENSADEX_URL_BASE");
+            if (string.IsNullOrEmpty(urlBase)) urlBase = URL_BASE_DEFAULT;
+            string cfg = "{\"urlBase\":\"" + urlBase + "\",\"carpetaExtension\":\"" + carpetaEsc + "\"}";
             File.WriteAllText(cfgPath, cfg, Encoding.UTF8);
 
             // 4. manifest + registro (3 navegadores, HKCU = no necesita admin)
