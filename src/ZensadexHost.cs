@@ -300,8 +300,8 @@ public static class ZensadexHost
                 string vj = HttpGet(urlVer, TIMEOUT_MS);
                 string versionNew = Campo(vj, "version");
                 string sha = Campo(vj, "sha256");
-                string zmEtiqueta = Campo2(vj, "zip", "url");
-                if (versionNew == "" || sha == "" || zmEtiqueta == "")
+                string urlZip = CampoAnidado(vj, "zip", "url");
+                if (versionNew == "" || sha == "" || urlZip == "")
                     return ErrorJson("Respuesta version.json invalida desde el servicio");
 
                 string manifiestoPath = Path.Combine(c.carpetaExtension, "manifest.json");
@@ -327,12 +327,12 @@ public static class ZensadexHost
                 string carpetaNueva = Path.Combine(padre, ".zensadex-nueva-" + Guid.NewGuid().ToString("N"));
                 try
                 {
-                    HttpDownload(zmEtiqueta, zipTmp, TIMEOUT_MS * 6);
-                    string sigReal = Sha256DeArchivo(zipTmp);
+                    HttpDownload(urlZip, zipTmp, TIMEOUT_MS * 6);
+                    string shaReal = Sha256DeArchivo(zipTmp);
                     // Comparison ignores case because Sha256DeArchivo produces lowercase hex and
                     // version.json may use uppercase.
-                    if (!string.Equals(sigReal, sha, StringComparison.OrdinalIgnoreCase))
-                        return ErrorJson("El ZIP descargado no supera la validacion sha256 (esperado " + sha + ", real " + sigReal + ")");
+                    if (!string.Equals(shaReal, sha, StringComparison.OrdinalIgnoreCase))
+                        return ErrorJson("El ZIP descargado no supera la validacion sha256 (esperado " + sha + ", real " + shaReal + ")");
 
                     Directory.CreateDirectory(carpetaNueva);
                     ZipFile.ExtractToDirectory(zipTmp, carpetaNueva);
@@ -474,7 +474,7 @@ public static class ZensadexHost
     /// Versión de Campo para un primer nivel cuyo valor es un objeto del que necesitamos una clave interna.
     /// Caso uso: zip.url, donde el valor de "zip" es un objeto y queremos el string dentro de "url".
     /// </summary>
-    static string Campo2(string json, string clave1, string clave2)
+    static string CampoAnidado(string json, string clave1, string clave2)
     {
         string patron = "\"" + clave1 + "\"\\s*:\\s*\\{[^}]*\"" + clave2 + "\"\\s*:\\s*\"([^\"]*)\"";
         Match m = Regex.Match(json, patron);
