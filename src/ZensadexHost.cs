@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -397,8 +394,7 @@ public static class ZensadexHost
         Config c = new Config();
         // Config is read next to the running exe, so only the copy in Host, where Instalar writes
         // config.json, finds it; a copy started from elsewhere reports "sin configuracion".
-        string dirBase = AppDomain.CurrentDomain.BaseDirectory;
-        string cfgPath = Path.Combine(dirBase, "config.json");
+        string cfgPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
         if (File.Exists(cfgPath))
         {
             string txt = File.ReadAllText(cfgPath, Encoding.UTF8);
@@ -563,7 +559,7 @@ class VentanaResultado : Form
         ShowInTaskbar = true;
         BackColor = Color.White;
         Font = new Font("Segoe UI", 10);
-        try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
         // ── franja de marca en celeste, arriba
         var banda = new Panel();
@@ -683,14 +679,14 @@ class VentanaResultado : Form
             {
                 try
                 {
-                    System.Windows.Forms.Clipboard.SetText(rutaExtension);
+                    Clipboard.SetText(rutaExtension);
                     if (!copiado)
                     {
                         copiado = true;
                         copiar.Text = "¡Copiada!";
                         copiar.BackColor = CELESTE;
                         copiar.ForeColor = Color.White;
-                        var t = new System.Windows.Forms.Timer();
+                        var t = new Timer();
                         t.Interval = 1600;
                         // The timer stops itself on its first tick, so the caption goes back after
                         // 1.6 s.
